@@ -44,6 +44,18 @@ internal static class CodexRuntimeStartup
         return previous;
     }
 
+    /// <summary>
+    /// Deletes the copy of Codex's config.toml that the host's prepare step keeps when the hand-off
+    /// is enabled. It lies in the user's Codex folder, so no root is needed; a missing backup is
+    /// not an error.
+    /// </summary>
+    public static void DeleteBackup()
+    {
+        var backup = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
+            ".codex", "config.toml.calvirio-backup");
+        if (File.Exists(backup)) File.Delete(backup);
+    }
+
     public static async Task Prepare(HostProcess host, string bin)
     {
         // Passing false means a timeout kills only the script's own process, not the processes it
