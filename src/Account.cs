@@ -198,6 +198,9 @@ sealed class Account
         }
     }
 
+    /// <summary>Completes a pending device claim, the route that Restore only flags.</summary>
+    public Task RetryDeviceClaim() => Restore(retryClaim: true);
+
     public async Task Activate(JsonObject? profile, string? token, string? claim)
     {
         // A null profile, or a blank or null token, is rejected before the record is read.
@@ -229,7 +232,7 @@ sealed class Account
         // The service answers with the device's own id and key, which replace the locally
         // generated ones. The new Saved has no Claim and no LogoutPending.
         var response = await Request("device/claim",
-            new { hostId = saved.Id, key = saved.Key },
+            new { hostId = saved.Id, key = saved.Key, ticket = pending.Ticket },
             pending.Token);
         var identity = response["device"]?.AsObject() ?? throw new IOException(
             "账号服务未返回电脑设备身份。");
