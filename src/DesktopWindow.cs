@@ -1362,6 +1362,7 @@ internal sealed class DesktopWindow : Window
           notice = result?["result"]?.GetValue<string>() == "started" ? "已重启手机版 CalviRio。" : "未发现手机版 CalviRio。请在手机中打开 CalviRio。";
           return null;
         }
+      case "installAgent": Open(AgentInstallationGuide(args["id"]!.GetValue<string>(), args["profile"]?.GetValue<string>() ?? "")); return null;
       default: throw new InvalidOperationException("未知的台前调度命令。");
     }
   }
