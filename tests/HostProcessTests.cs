@@ -39,7 +39,7 @@ public sealed class HostProcessTests : IDisposable
         Assert.Equal(project, added["projects"]![0]!["path"]!.GetValue<string>());
 
         var failure = await Assert.ThrowsAsync<IOException>(() => host.Run("project-command", "--config", host.ConfigPath, "remove", "5"));
-        Assert.False(string.IsNullOrWhiteSpace(failure.Message));
+        Assert.Equal("找不到这个项目。", failure.Message);
     }
 
     [Fact]
