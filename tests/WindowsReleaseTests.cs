@@ -6,6 +6,7 @@ namespace CalviRio.Tests;
 public class WindowsReleaseTests
 {
     private const string Channel = "/calvirio/updates/windows/x64";
+    private const string Valid = """{"code":12,"name":"1.2.0","fileName":"Setup.exe","size":3,"sha256":"ab","minimumCode":10}""";
 
     private static WindowsRelease? Parse(string json)
     {
@@ -16,17 +17,16 @@ public class WindowsReleaseTests
     [Fact]
     public void MalformedManifestsGiveNull()
     {
-        const string valid = """{"code":12,"name":"1.2.0","fileName":"Setup.exe","size":3,"sha256":"ab","minimumCode":10}""";
-        Assert.NotNull(Parse(valid));
+        Assert.NotNull(Parse(Valid));
         foreach (var malformed in new[]
         {
             "[]", "null",
-            valid.Replace("\"size\":3,", ""),
-            valid.Replace("\"code\":12", "\"code\":\"12\""),
-            valid.Replace("\"name\":\"1.2.0\"", "\"name\":null"),
-            valid.Replace("\"minimumCode\":10", "\"minimumCode\":1e20"),
-            valid.Replace("Setup.exe", "../Setup.exe"),
-            valid.Replace("Setup.exe", ".."),
+            Valid.Replace("\"size\":3,", ""),
+            Valid.Replace("\"code\":12", "\"code\":\"12\""),
+            Valid.Replace("\"name\":\"1.2.0\"", "\"name\":null"),
+            Valid.Replace("\"minimumCode\":10", "\"minimumCode\":1e20"),
+            Valid.Replace("Setup.exe", "../Setup.exe"),
+            Valid.Replace("Setup.exe", ".."),
         })
             Assert.Null(Parse(malformed));
     }
@@ -34,7 +34,7 @@ public class WindowsReleaseTests
     [Fact]
     public void RequiresUpdateOnlyBelowTheMinimum()
     {
-        var release = Parse("""{"code":12,"name":"1.2.0","fileName":"Setup.exe","size":3,"sha256":"ab","minimumCode":10}""")!;
+        var release = Parse(Valid)!;
         Assert.True(release.RequiresUpdate(9));
         Assert.False(release.RequiresUpdate(10));
         Assert.False(release.RequiresUpdate(11));
