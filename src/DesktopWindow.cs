@@ -1323,7 +1323,7 @@ internal sealed class DesktopWindow : Window
           if (homeName.Length > 128 || homeName.Any(character => char.IsControl(character) || Path.GetInvalidFileNameChars().Contains(character)))
             throw new IOException("DeepSeek 工作区名称只能包含文件夹名允许的字符。");
           var homes = DeepSeekHomes();
-          if (!homes.Contains(homeName, StringComparer.OrdinalIgnoreCase))
+          if (!homes.Any(path => Path.GetFileName(Path.TrimEndingDirectorySeparator(path)).Equals(homeName, StringComparison.OrdinalIgnoreCase)))
             throw new IOException("找不到这个 DeepSeek 工作区。");
           var home = Path.TrimEndingDirectorySeparator(
             Path.Combine(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(homes[0]))!, homeName));
