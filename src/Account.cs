@@ -246,6 +246,8 @@ sealed class Account
             pending.Token,
             pending.Profile));
         LoadSession(new Saved(id, key, pending.Token, pending.Profile));
+        // The old device's host token no longer applies; Restore fetches the new one.
+        HostToken = null;
         ConfirmedDeviceClaims++;
     }
 
@@ -255,6 +257,7 @@ sealed class Account
         Profile = saved.Profile;
         HostId = saved.Id;
         LogoutPending = saved.LogoutPending;
+        ClaimPending = saved.Claim is not null;
     }
 
     public void UpdateProfile(JsonObject? profile)

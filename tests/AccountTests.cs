@@ -21,6 +21,20 @@ public class AccountTests(AccountService service)
     }
 
     [Fact]
+    public async Task AConfirmedClaimEndsThePendingStateAndDropsTheHostToken()
+    {
+        var signedIn = await account.Request("register", new { login = "claim@example.test", password = "correct horse", link = "" });
+        var device = new Account(Directory.CreateDirectory(Path.Combine(service.Updates, "..", "identity")).FullName);
+
+        await device.Activate(signedIn["account"]!.AsObject(), signedIn["token"]!.GetValue<string>(), signedIn["deviceClaim"]!.GetValue<string>());
+
+        Assert.False(device.ClaimPending);
+        Assert.Equal(1, device.ConfirmedDeviceClaims);
+        Assert.Null(device.HostToken);
+        Assert.Equal(signedIn["token"]!.GetValue<string>(), device.Token);
+    }
+
+    [Fact]
     public async Task FailuresBecomeAccountExceptions()
     {
         await account.Request("register", new { login = "refused@example.test", password = "correct horse", link = "" });
