@@ -5,7 +5,7 @@ namespace CalviRio.Tests;
 
 public class WindowsReleaseTests
 {
-    private const string Channel = "/calvirio/updates/windows/x64";
+    internal const string Channel = "/calvirio/updates/windows/x64";
     private const string Valid = """{"code":12,"name":"1.2.0","fileName":"Setup.exe","size":3,"sha256":"ab","minimumCode":10}""";
 
     private static WindowsRelease? Parse(string json)
@@ -47,7 +47,7 @@ public class ServedReleaseTests(AccountService service)
     [Fact]
     public async Task AServedManifestGivesAReleaseDownloadedFromTheChannel()
     {
-        const string channel = "/calvirio/updates/windows/x64";
+        const string channel = WindowsReleaseTests.Channel;
         var installer = "CalviRio Setup 1.2.0.exe";
         var bytes = "installer bytes"u8.ToArray();
         File.WriteAllBytes(Path.Combine(service.Updates, installer), bytes);

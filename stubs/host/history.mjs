@@ -14,8 +14,9 @@ const count = (folder) => fs.readdirSync(folder, { withFileTypes: true })
 
 oneShot(() => {
   const folder = path.join(root, 'history');
-  if (!fs.statSync(folder, { throwIfNoEntry: false })) return { cleared: 0 };
-  const cleared = fs.statSync(folder).isDirectory() ? count(folder) : 1;
+  const found = fs.statSync(folder, { throwIfNoEntry: false });
+  if (!found) return { cleared: 0 };
+  const cleared = found.isDirectory() ? count(folder) : 1;
   fs.rmSync(folder, { recursive: true, force: true });
   return { cleared };
 });

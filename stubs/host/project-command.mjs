@@ -40,7 +40,7 @@ oneShot(() => {
     case 'order': {
       const indices = value.trim() ? value.split(',').map((item) => item.trim()) : [];
       const valid = indices.length === list.length && indices.every((item) => /^\d+$/.test(item))
-        && [...indices].map(Number).sort((a, b) => a - b).every((item, position) => item === position);
+        && indices.map(Number).sort((a, b) => a - b).every((item, position) => item === position);
       if (!valid) throw new Fail('项目顺序无效。');
       list = indices.map((item) => list[Number(item)]);
       break;
