@@ -37,12 +37,12 @@ sealed class Account
     /// </summary>
     public static Uri Origin { get; } = AccountOrigin();
 
-    private string ia;
+    private string root;
     private readonly HttpClient http;
 
     public Account(string root)
     {
-        ia = root;
+        this.root = root;
         // Redirects are not followed, so a 3xx reply reaches Request as a non-success status and
         // is raised as AccountException.
         http = new HttpClient(new HttpClientHandler
@@ -87,7 +87,7 @@ sealed class Account
     /// Named after the lowercase hex SHA-256 of the origin, so a different origin reads and writes
     /// its own separate record.
     /// </summary>
-    private string IdentityPath => Path.Combine(ia,
+    private string IdentityPath => Path.Combine(root,
         "identity-" + Convert.ToHexString(
             SHA256.HashData(Encoding.UTF8.GetBytes(Origin.AbsoluteUri))).ToLowerInvariant() +
         ".dat");
@@ -114,10 +114,10 @@ sealed class Account
         if (File.Exists(IdentityPath))
         {
             WindowsFiles.Verify(IdentityPath, false);
-            var protected_ = Convert.FromBase64String(File.ReadAllText(IdentityPath));
+            var encrypted = Convert.FromBase64String(File.ReadAllText(IdentityPath));
             // CurrentUser scope ties decryption to the same Windows user. The decrypted bytes are
             // zeroed after deserializing, even when deserialization throws.
-            var plain = ProtectedData.Unprotect(protected_, null, DataProtectionScope.CurrentUser);
+            var plain = ProtectedData.Unprotect(encrypted, null, DataProtectionScope.CurrentUser);
             try
             {
                 return JsonSerializer.Deserialize<Saved>(plain) ?? throw new IOException(

@@ -100,12 +100,12 @@ internal static class CodexRuntimeStartup
         if (!File.Exists(host.ConfigPath)) return;
         WindowsFiles.Verify(root, directory: true);
         WindowsFiles.Verify(host.ConfigPath, directory: false);
-        var host_Object = HostProcess.ReadObject(host.ConfigPath);
-        if (host_Object?["codexLocalRuntime"]?.GetValue<bool>() != true) return;
-        host_Object["codexLocalRuntime"] = false;
+        var config = HostProcess.ReadObject(host.ConfigPath);
+        if (config?["codexLocalRuntime"]?.GetValue<bool>() != true) return;
+        config["codexLocalRuntime"] = false;
         HostProcess.WriteAtomic(
             host.ConfigPath,
-            host_Object.ToJsonString()
+            config.ToJsonString()
         );
     }
 }

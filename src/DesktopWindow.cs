@@ -144,7 +144,7 @@ internal sealed class DesktopWindow : Window
       // A missing field, a non-number or a value outside the int range all fall back to 0, which
       // makes every positive release code count as unread.
       seenUpdate = document.RootElement.TryGetProperty("seen", out var seen) && seen.ValueKind == JsonValueKind.Number && seen.TryGetInt32(out var value) ? value : 0;
-      promptedUpdate = document.RootElement.TryGetProperty("prompted", out var prompted) && prompted.ValueKind == JsonValueKind.Number && prompted.TryGetInt32(out var noticeValue) ? noticeValue : 0;
+      promptedUpdate = document.RootElement.TryGetProperty("prompted", out var prompted) && prompted.ValueKind == JsonValueKind.Number && prompted.TryGetInt32(out var promptedValue) ? promptedValue : 0;
       // A stored null manifest means the last check found no update, so nothing is applied and
       // availableUpdate stays null.
       if (document.RootElement.TryGetProperty("manifest", out var manifest) && manifest.ValueKind is not JsonValueKind.Null) ApplyUpdateManifest(manifest);
@@ -1709,7 +1709,7 @@ internal sealed class DesktopWindow : Window
     var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
     // An explicitly selected home wins, then the first configured home, then the default .dsh
     // folder.
-    var deepSeekConfig = selectedDeepSeekHome ?? settings["deepseekHomes"]?.AsArray().FirstOrDefault()?.GetValue<string>()
+    var deepSeekHome = selectedDeepSeekHome ?? settings["deepseekHomes"]?.AsArray().FirstOrDefault()?.GetValue<string>()
       ?? Path.Combine(userProfile, ".dsh");
     var node = Path.Combine(AppContext.BaseDirectory, "runtime", "node.exe");
     switch (id)
@@ -1723,7 +1723,7 @@ internal sealed class DesktopWindow : Window
       case "deepseekTerminal":
         // The shared DeepSeek terminal runs the bundled Node script, which receives this app's
         // state folder, the chosen home and the working folder.
-        LaunchTerminal(workspace, node, [Path.Combine(AppContext.BaseDirectory, "host", "deepseek-cli.mjs"), "terminal", "--state-dir", root, "--home", deepSeekConfig, "--cwd", workspace], useCalviRioHelper: true);
+        LaunchTerminal(workspace, node, [Path.Combine(AppContext.BaseDirectory, "host", "deepseek-cli.mjs"), "terminal", "--state-dir", root, "--home", deepSeekHome, "--cwd", workspace], useCalviRioHelper: true);
         break;
       case "codexDesktop":
         Process.Start(StartInfo(Required(this.DesktopPath("codex")), workspace))?.Dispose();
@@ -1735,7 +1735,7 @@ internal sealed class DesktopWindow : Window
         var desktop = StartInfo(Required(this.DesktopPath("deepseek")), workspace);
         // The desktop app receives the chosen home and this app's state folder through environment
         // variables.
-        desktop.Environment["DSH_HOME"] = deepSeekConfig;
+        desktop.Environment["DSH_HOME"] = deepSeekHome;
         desktop.Environment["CALVIRIO_STATE_DIR"] = root;
         Process.Start(desktop)?.Dispose();
         break;
