@@ -353,7 +353,7 @@ sealed class Account
         {
             // An "invalid_code" error gets a fixed message. Otherwise the server's message is
             // used, falling back to a generic text with the numeric status, e.g. 503.
-            var message = envelope?["error"] is System.Text.Json.Nodes.JsonValue error &&
+            var message = envelope?["error"] is JsonValue error &&
                 error.TryGetValue<string>(out var code) && code == "invalid_code"
                     ? "验证码不正确或已过期。"
                     : envelope?["message"]?.GetValue<string>() ?? $"账号服务暂不可用（{(int)response.StatusCode}）。";

@@ -30,7 +30,7 @@ internal sealed class DesktopWindow : Window
   /// reads its manifest from the manual channel, and DownloadUpdate opens the download page in a
   /// browser instead of fetching and verifying the installer itself.
   /// </summary>
-  private static readonly bool ManualUpdates = System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>().Any(attribute => attribute.Key == "CalviRioDistributionChannel" && attribute.Value == "manual");
+  private static readonly bool ManualUpdates = Assembly.GetExecutingAssembly().GetCustomAttributes<AssemblyMetadataAttribute>().Any(attribute => attribute.Key == "CalviRioDistributionChannel" && attribute.Value == "manual");
   private static string UpdateChannel => ManualUpdates
     ? "/calvirio/updates/windows/x64/manual"
     : "/calvirio/updates/windows/x64";
@@ -59,7 +59,7 @@ internal sealed class DesktopWindow : Window
   {
     get
     {
-      var channel = System.Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Account.Origin.AbsoluteUri + UpdateChannel)));
+      var channel = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Account.Origin.AbsoluteUri + UpdateChannel)));
       return Path.Combine(root, "updates-" + channel + ".json");
     }
   }
@@ -290,7 +290,7 @@ internal sealed class DesktopWindow : Window
     downloadingUpdate = true;
     try
     {
-      var destination = new Microsoft.Win32.SaveFileDialog
+      var destination = new SaveFileDialog
       {
         FileName = release.FileName,
         Filter = "CalviRio 安装包 (*.exe)|*.exe"
@@ -344,7 +344,7 @@ internal sealed class DesktopWindow : Window
         // together with the hash. The hex digest is uppercase, hence the case-insensitive
         // comparison with the manifest value.
         if (total != release.Size || !string.Equals(
-          System.Convert.ToHexString(digest.GetHashAndReset()),
+          Convert.ToHexString(digest.GetHashAndReset()),
           release.Sha256,
           StringComparison.OrdinalIgnoreCase))
         {
@@ -387,14 +387,14 @@ internal sealed class DesktopWindow : Window
     if (args.Mode != PowerModes.Resume || Dispatcher.HasShutdownStarted) return;
     _ = Dispatcher.InvokeAsync(() => CheckDeepSeekInstallation(force: true));
   }
-  private static readonly System.Uri Index = new("https://calvirio.local/index.html");
+  private static readonly Uri Index = new("https://calvirio.local/index.html");
   private const string WebOrigin = "calvirio.local";
   /// <summary>
   /// Falls back to "0.1.0" when the assembly has no version. BuildCode, by contrast, is the file
   /// version's private part and is the only value compared with release codes.
   /// </summary>
-  private static readonly string VersionName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version is { } version ? $"{version.Major}.{version.Minor}.{version.Build}" : "0.1.0";
-  private static readonly int BuildCode = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FilePrivatePart;
+  private static readonly string VersionName = Assembly.GetExecutingAssembly().GetName().Version is { } version ? $"{version.Major}.{version.Minor}.{version.Build}" : "0.1.0";
+  private static readonly int BuildCode = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FilePrivatePart;
   private readonly string root;
   private readonly Account account;
   private readonly HostProcess host;
@@ -508,8 +508,8 @@ internal sealed class DesktopWindow : Window
       deepSeekGeneralFailure = false;
       return;
     }
-    var desktop = this.DesktopPath("deepseek");
-    var command = this.CommandPath("deepseek");
+    var desktop = DesktopPath("deepseek");
+    var command = CommandPath("deepseek");
     var homes = DeepSeekHomes();
     // Any change to the owner, host id, found desktop or CLI path, or home list changes this key.
     // That supersedes a running preparation and skips the retry wait below.
@@ -738,7 +738,7 @@ internal sealed class DesktopWindow : Window
       tray.Text = "CalviRio，" + serviceItem.Text;
     };
     tray.DoubleClick += (_, _) => ShowWindow(); Activated += (_, _) => TickUpdate();
-    Microsoft.Win32.SystemEvents.PowerModeChanged += OnPowerModeChanged;
+    SystemEvents.PowerModeChanged += OnPowerModeChanged;
     updateTimer.Tick += (_, _) => TickUpdate();
     // The first layout sizes the window to fit the browser at 750×573. The code then measures the
     // frame size, switches to manual sizing, and sets the window and minimum sizes so the page
@@ -991,7 +991,7 @@ internal sealed class DesktopWindow : Window
     SaveSettings();
     var started = !Paused && !host.IsRunning;
     if (started)
-      host.Start(token, this.CommandPath("codex"));
+      host.Start(token, CommandPath("codex"));
     CheckDeepSeekInstallation(force: started);
   }
 
@@ -1148,7 +1148,7 @@ internal sealed class DesktopWindow : Window
       AutomaticAgent(status, "antigravity", "Antigravity", "antigravity", "antigravity"),
       AutomaticAgent(status, "workbuddy", "WorkBuddy", "workbuddy", "workbuddy-code")
     };
-    using var startup = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(StartupKey);
+    using var startup = Registry.CurrentUser.OpenSubKey(StartupKey);
     return new {
       name = Account.Name, account = profile?["email"]?.GetValue<string>() ?? profile?["phone"]?.GetValue<string>() ?? (profile is not null ? "CalviRio 账号" : null),
       email = profile?["email"], phoneNumber = profile?["phone"], hasPassword = profile?["hasPassword"], hostId = account.HostId,
@@ -1178,8 +1178,8 @@ internal sealed class DesktopWindow : Window
   {
     var row = HostAgent(status, id);
     var hostStatus = row?["status"]?.GetValue<string>();
-    var hasDesktop = this.DesktopPath(id) is not null;
-    var hasCommand = this.CommandPath(id) is not null;
+    var hasDesktop = DesktopPath(id) is not null;
+    var hasCommand = CommandPath(id) is not null;
     var deepSeekEnabled = id == "deepseek" ? settings["deepseekEnabled"]?.GetValue<bool>() == true : true;
     var hasTerminal = hasCommand && deepSeekEnabled &&
       (id != "deepseek" || (host.IsRunning && hostStatus == "ready"));
@@ -1440,7 +1440,7 @@ internal sealed class DesktopWindow : Window
   {
     if (quitting) return;
     quitting = true;
-    Microsoft.Win32.SystemEvents.PowerModeChanged -= OnPowerModeChanged;
+    SystemEvents.PowerModeChanged -= OnPowerModeChanged;
     updateTimer.Stop();
     lifetime.Cancel();
     updates.Dispose();
@@ -1491,7 +1491,7 @@ internal sealed class DesktopWindow : Window
   private HandoffEntry CodexCliHandoff(JsonObject? hostStatus)
   {
     HandoffEntry Entry(string state, string detail) => new("codexCli", "Codex 终端版", state, detail);
-    if (this.CommandPath("codex") is null) return Entry("missing", "请先安装 Codex 终端版。");
+    if (CommandPath("codex") is null) return Entry("missing", "请先安装 Codex 终端版。");
     if (!CodexLocalRuntime) return Entry("disabled", "开启手机连接后，可以从手机继续终端版对话。");
     if (Paused || account.HostToken is null) return Entry("pending", "请在「设备」启动连接服务。");
     var status = HostAgent(hostStatus, "codex");
@@ -1516,7 +1516,7 @@ internal sealed class DesktopWindow : Window
   /// </summary>
   private async Task<HandoffEntry> EnableCodexHandoff()
   {
-    if (this.CommandPath("codex") is not { } codex) return CodexCliHandoff(null);
+    if (CommandPath("codex") is not { } codex) return CodexCliHandoff(null);
     try
     {
       await CodexRuntimeStartup.Prepare(host, codex);
@@ -1555,7 +1555,7 @@ internal sealed class DesktopWindow : Window
 
   private async Task<HandoffEntry> EnableClaudeHandoff()
   {
-    if (this.CommandPath("claude") is null)
+    if (CommandPath("claude") is null)
       return new HandoffEntry("claude", "Claude Code", "missing", "请先安装 Claude Code 终端版。");
     try
     {
@@ -1579,7 +1579,7 @@ internal sealed class DesktopWindow : Window
   /// </summary>
   private async Task<HandoffEntry> EnableDeepSeekHandoff()
   {
-    if (this.CommandPath("deepseek") is null && this.DesktopPath("deepseek") is null)
+    if (CommandPath("deepseek") is null && DesktopPath("deepseek") is null)
       return new HandoffEntry("deepseek", "DeepSeek", "missing", "安装 DeepSeek Harness 后可准备连接。");
     try
     {
@@ -1715,10 +1715,10 @@ internal sealed class DesktopWindow : Window
     switch (id)
     {
       case "codexTerminal":
-        LaunchTerminal(workspace, Required(this.CommandPath("codex")));
+        LaunchTerminal(workspace, Required(CommandPath("codex")));
         break;
       case "claudeTerminal":
-        LaunchTerminal(workspace, Required(this.CommandPath("claude")), useCalviRioHelper: true);
+        LaunchTerminal(workspace, Required(CommandPath("claude")), useCalviRioHelper: true);
         break;
       case "deepseekTerminal":
         // The shared DeepSeek terminal runs the bundled Node script, which receives this app's
@@ -1726,13 +1726,13 @@ internal sealed class DesktopWindow : Window
         LaunchTerminal(workspace, node, [Path.Combine(AppContext.BaseDirectory, "host", "deepseek-cli.mjs"), "terminal", "--state-dir", root, "--home", deepSeekHome, "--cwd", workspace], useCalviRioHelper: true);
         break;
       case "codexDesktop":
-        Process.Start(StartInfo(Required(this.DesktopPath("codex")), workspace))?.Dispose();
+        Process.Start(StartInfo(Required(DesktopPath("codex")), workspace))?.Dispose();
         break;
       case "claudeDesktop":
-        Process.Start(StartInfo(Required(this.DesktopPath("claude")), workspace))?.Dispose();
+        Process.Start(StartInfo(Required(DesktopPath("claude")), workspace))?.Dispose();
         break;
       case "deepseekDesktop":
-        var desktop = StartInfo(Required(this.DesktopPath("deepseek")), workspace);
+        var desktop = StartInfo(Required(DesktopPath("deepseek")), workspace);
         // The desktop app receives the chosen home and this app's state folder through environment
         // variables.
         desktop.Environment["DSH_HOME"] = deepSeekHome;

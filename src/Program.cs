@@ -94,9 +94,9 @@ internal static class Program
             // The message box appears only for plain or --background launches, so helper and
             // restore invocations fail silently with 1.
             if (args.Length == 0 || args[0] == "--background")
-                System.Windows.MessageBox.Show(
-                    error.Message, "CalviRio", System.Windows.MessageBoxButton.OK,
-                    System.Windows.MessageBoxImage.Error);
+                MessageBox.Show(
+                    error.Message, "CalviRio", MessageBoxButton.OK,
+                    MessageBoxImage.Error);
             return 1;
         }
     }
