@@ -28,9 +28,9 @@ internal static class CodexRuntimeStartup
     public static bool ConfigureLogin(bool enabled)
     {
         using var key = enabled ? Microsoft.Win32.Registry.CurrentUser.CreateSubKey(
-            "Software\\Microsoft\\Windows\\CurrentVersion\\Run"
+            DesktopWindow.StartupKey
         ) : Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
-            "Software\\Microsoft\\Windows\\CurrentVersion\\Run", writable: true
+            DesktopWindow.StartupKey, writable: true
         );
         if (key is null) return false;
         var previous = key.GetValue(LoginEntry) is not null;

@@ -118,7 +118,7 @@ internal sealed class DesktopWindow : Window
   {
     phase = RequiredUpdate ? "required" : UpdateBlocksInteraction ? "pending" : "ready",
     release = UpdateReleaseDetails(),
-    ordinaryPrompt = CanPresentUpdate && !UpdateBlocksInteraction && availableUpdate?.Code > (Math.Max(seenUpdate, promptedUpdate)),
+    ordinaryPrompt = CanPresentUpdate && !UpdateBlocksInteraction && availableUpdate?.Code > Math.Max(seenUpdate, promptedUpdate),
     unread = availableUpdate?.Code > seenUpdate,
     checking = updateCheck is { IsCompleted: false },
     error = updateError,
@@ -675,7 +675,7 @@ internal sealed class DesktopWindow : Window
       {
         var manual = ManualDeepSeekProfiles();
         var key = ProfileKey(home, profile);
-        if ((remove ? manual.Add(key) : manual.Remove(key)))
+        if (remove ? manual.Add(key) : manual.Remove(key))
         {
           settings["deepseekManualProfiles"] = JsonSerializer.SerializeToNode(manual);
           SaveSettings();
@@ -1094,7 +1094,7 @@ internal sealed class DesktopWindow : Window
   {
     if (deviceListFailed || Paused || status?["state"]?.GetValue<string>() != "online") return null;
     if (status?["controller"] is not { } claimed) return null;
-    if ((devices?["hosts"])?.AsArray().FirstOrDefault(item => item?["id"]?.GetValue<string>() == account.HostId)?["controller"] is not { } controller) return null;
+    if (devices?["hosts"]?.AsArray().FirstOrDefault(item => item?["id"]?.GetValue<string>() == account.HostId)?["controller"] is not { } controller) return null;
     // Pairing identity alone survives browser switching. A phone hand-off needs
     // the reconnectable attachment, not merely the same phone enrollment.
     return controller["id"]?.GetValue<string>() == claimed["id"]?.GetValue<string>()
@@ -1157,7 +1157,7 @@ internal sealed class DesktopWindow : Window
       deepSeekHomes = DeepSeekHomes(), deepSeekEnabled = settings["deepseekEnabled"]?.GetValue<bool>() ?? false,
       canEnableMobileHandoff = CanEnableMobileHandoff, codexLocalRuntime = CodexLocalRuntime, paused = Paused,
       phone = CurrentPhone(status), hosts = devices?["hosts"], phones = devices?["phones"], deviceListFailed,
-      agents = agents, error = problem, notice, startup = startup?.GetValue("CalviRio") is not null, nativeSettings = false,
+      agents, error = problem, notice, startup = startup?.GetValue("CalviRio") is not null, nativeSettings = false,
       codexHistory = settings["includeCodexHistory"]?.GetValue<bool>() ?? false,
       deepSeekHistory = settings["includeDeepSeekHistory"]?.GetValue<bool>() ?? false,
       preferred = settings["preferredAgent"]?.GetValue<string>(),
@@ -1229,9 +1229,8 @@ internal sealed class DesktopWindow : Window
     switch (command)
     {
       case "login": case "register":
-        var endpoint = command == "login" ? "login" : "register";
         var login = args["login"]?.GetValue<string>()?.Trim() ?? "";
-        await SignIn(await account.Request(endpoint, new {
+        await SignIn(await account.Request(command, new {
           login,
           password = args["password"]?.GetValue<string>() ?? "",
           existingHost = command == "login" ? args["existingHost"]?.GetValue<string>() : null,
@@ -1281,7 +1280,7 @@ internal sealed class DesktopWindow : Window
         {
           if (args["phoneId"]?.GetValue<string>() is not { } phoneId)
             throw new IOException("请选择要移除的手机。");
-          await account.Request("revoke-phone", new { phoneId = phoneId }, account.Token);
+          await account.Request("revoke-phone", new { phoneId }, account.Token);
           await RefreshDevices();
           return null;
         }
@@ -1473,14 +1472,13 @@ internal sealed class DesktopWindow : Window
   private async Task<HandoffEntry[]> EnableMobileHandoff()
   {
     if (!CanEnableMobileHandoff) throw new IOException("请先登录 CalviRio 并启动服务。");
-    var entries = new[]
+    return new[]
     {
       await EnableCodexHandoff(),
       CodexDesktopHandoff,
       await EnableClaudeHandoff(),
       await EnableDeepSeekHandoff()
     };
-    return entries;
   }
 
   /// <summary>
@@ -1680,10 +1678,10 @@ internal sealed class DesktopWindow : Window
       var cli = Path.Combine(Path.GetDirectoryName(deepSeekDesktop)!, "resources", "runtime", "cli", "bin", "dsh.cmd");
       if (File.Exists(cli)) return cli;
     }
-    return (new[] { stable }.Concat((Environment.GetEnvironmentVariable("PATH") ?? "").Split(';'))
+    return new[] { stable }.Concat((Environment.GetEnvironmentVariable("PATH") ?? "").Split(';'))
       .Select(folder => folder.Trim().Trim('"')).Where(Path.IsPathFullyQualified)
       .SelectMany(folder => (id == "deepseek" ? new[] { "dsh.exe", "dsh.cmd" } : [id + ".exe"]).Select(name => Path.Combine(folder, name)))
-      .FirstOrDefault(File.Exists));
+      .FirstOrDefault(File.Exists);
   }
 
   /// <summary>

@@ -14,7 +14,7 @@ internal sealed record TaskFrameWindow(long Handle, int ProcessId, string Proces
         StringComparison comparison = StringComparison.OrdinalIgnoreCase;
         // Case-insensitive match on full path, AppUserModelId, file name, or file name without
         // .exe; for example, "TOOL" matches tool.exe.
-        return !(!appId.Equals(ImagePath, comparison) && !appId.Equals(AppUserModelId, comparison) && !appId.Equals(Executable, comparison)
-            && (!Executable.EndsWith(".exe", comparison) || !appId.Equals(Executable[..^4], comparison)));
+        return appId.Equals(ImagePath, comparison) || appId.Equals(AppUserModelId, comparison) || appId.Equals(Executable, comparison)
+            || (Executable.EndsWith(".exe", comparison) && appId.Equals(Executable[..^4], comparison));
     }
 }
