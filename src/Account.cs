@@ -240,12 +240,13 @@ sealed class Account
             "账号服务未返回电脑设备编号。");
         var key = identity["key"]?.GetValue<string>() ?? throw new IOException(
             "账号服务未返回电脑设备凭据。");
-        Write(new Saved(
+        var confirmed = new Saved(
             id,
             key,
             pending.Token,
-            pending.Profile));
-        LoadSession(new Saved(id, key, pending.Token, pending.Profile));
+            pending.Profile);
+        Write(confirmed);
+        LoadSession(confirmed);
         // The old device's host token no longer applies; Restore fetches the new one.
         HostToken = null;
         ConfirmedDeviceClaims++;
